@@ -179,7 +179,7 @@ internal static class Program
                 // file. If extraction throws, this file is left behind, because the delete below
                 // is skipped.
                 string tempZip = Path.Combine(Path.GetTempPath(), $"galtavio-{Guid.NewGuid():N}.zip");
-                await using (var file = File.Create(tempZip))
+                using (var file = File.Create(tempZip))
                 {
                     await resource.CopyToAsync(file);
                 }

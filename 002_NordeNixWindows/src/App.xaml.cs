@@ -26,6 +26,9 @@ public partial class App : Application
             {
                 // A másik példány éppen leáll; ilyenkor csendben kilépünk.
             }
+            // A mutex nem a miénk, így OnExit nem engedheti el.
+            _singleInstanceMutex.Dispose();
+            _singleInstanceMutex = null;
             Shutdown();
             return;
         }

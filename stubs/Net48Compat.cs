@@ -6,11 +6,7 @@ namespace System.Windows.Forms
 {
     public enum HighDpiMode
     {
-        DpiUnaware,
-        SystemAware,
-        PerMonitor,
-        PerMonitorV2,
-        DpiUnawareGdiScaled
+        SystemAware
     }
 }
 

@@ -7,7 +7,7 @@ namespace NordeNix.Tests;
 public class SetupTests
 {
     internal static readonly string Root = FindRoot();
-    private static readonly string SetupExe = Path.Combine(Root, "001_part", "src", "bin",
+    private static readonly string SetupExe = Path.Combine(Root, "src", "NordeNix.Setup", "bin",
 #if DEBUG
         "Debug",
 #else
